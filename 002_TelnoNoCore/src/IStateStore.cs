@@ -1,0 +1,12 @@
+using System.Text.Json;
+
+namespace TelnoNo.Core;
+
+/// <summary>
+/// Reads and writes the SavedState snapshot.
+/// </summary>
+public interface IStateStore
+{
+    SavedState Load();
+    void Save(SavedState state);
+}
