@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -14,7 +15,7 @@ static class CdnDiagnostics
 {
 	public static async Task RunDockerAsync(string report)
 	{
-		using var api=new ApiClient("https://api.renlazo.example/api/v1/apps/telnono",WindowsHttpTransport.Create(),false);
+		using var api=new ApiClient(Environment.GetEnvironmentVariable("TELNONO_API_URL")??Product.ApiUrl,WindowsHttpTransport.Create(),false);
 		var repository=new ConnectionRepository(api,new ProtectedStateStore(null));
 		Lease? lease=null;
 		// This allows up to six syncs 5 s apart, with no delay once a lease is found.
@@ -78,7 +79,7 @@ static class CdnDiagnostics
 		// The whole report is rewritten after every result, so a crash later still leaves valid
 		// JSON with every stage so far.
 		void add(object value){results.Add(value);File.WriteAllText(report,JsonSerializer.Serialize(results,Product.Json));}
-		using var api=new ApiClient("https://api.renlazo.example/api/v1/apps/telnono",WindowsHttpTransport.Create(),false);
+		using var api=new ApiClient(Environment.GetEnvironmentVariable("TELNONO_API_URL")??Product.ApiUrl,WindowsHttpTransport.Create(),false);
 		var repository=new ConnectionRepository(api,new ProtectedStateStore(null));
 		if(!await repository.SyncAsync(false,true)){add(new{stage="sync-failed"});return;}
 		Lease? lease=repository.State.Leases.FirstOrDefault(x=>x.Protocol=="vless-cdn");

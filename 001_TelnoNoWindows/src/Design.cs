@@ -170,7 +170,7 @@ internal static class Design
 
     public static Image Picture(string name, double height) => new()
     {
-        Source = new BitmapImage(new($"pack://application:,,,/RabbitTune;component/Assets/{name}")),
+        Source = new BitmapImage(new($"pack://application:,,,/RenlaZo;component/Assets/{name}")),
         Height = height,
         Stretch = Stretch.Uniform,
     };

@@ -27,7 +27,7 @@ internal sealed class DesktopIntegration : IDisposable
         this.client = client;
         this.tunnel = tunnel;
         this.text = text;
-        using var stream = WinApplication.GetResourceStream(new Uri("pack://application:,,,/RabbitTune;component/Assets/RabbitTune.ico"))!.Stream;
+        using var stream = WinApplication.GetResourceStream(new Uri("pack://application:,,,/RenlaZo;component/Assets/RabbitTune.ico"))!.Stream;
         drawingIcon = new Icon(stream);
         icon = new NotifyIcon { Icon = drawingIcon, Text = "RabbitTune", ContextMenuStrip = menu, Visible = true };
         menu.Items.Add(open);
@@ -61,7 +61,7 @@ internal sealed class DesktopIntegration : IDisposable
         open.Text = text.Persian ? "باز کردن RabbitTune" : "Open RabbitTune";
         // While connecting, this item cancels. When disconnected, it connects. Otherwise it
         // disconnects.
-        connect.Text = text[tunnel().Phase == VpnPhase.Connecting ? "power_cancel" : tunnel().Phase == VpnPhase.Disconnected ? "power_connect" : "power_disconnect"];
+        connect.Text = text[tunnel().Phase == VpnPhase.Connecting ? "power_cancel" : tunnel().Phase == VpnPhase.Idle ? "power_connect" : "power_disconnect"];
         // The item is disabled when signed out and while a disconnect is in progress.
         connect.Enabled = client().SignedIn && tunnel().Phase != VpnPhase.Disconnecting;
         exit.Text = text.Persian ? "خروج از RabbitTune" : "Quit RabbitTune";
@@ -76,7 +76,7 @@ internal sealed class DesktopIntegration : IDisposable
         // The tooltip refreshes on every call, but a notice appears only when the phase changes.
         if (notified == status.Phase) return;
         if (status.Phase == VpnPhase.Connected) Notify(state, (status.ServerName ?? text["smart_location"]) + "\n" + (text.Persian ? "برای قطع اتصال، از منوی کنار ساعت استفاده کنید." : "Use the tray menu to disconnect."));
-        else if (status.Phase == VpnPhase.Disconnected && notified == VpnPhase.Disconnecting) Notify(state, text.Persian ? "برای اتصال دوباره، منوی کنار ساعت را باز کنید." : "Open the tray menu to connect again.");
+        else if (status.Phase == VpnPhase.Idle && notified == VpnPhase.Disconnecting) Notify(state, text.Persian ? "برای اتصال دوباره، منوی کنار ساعت را باز کنید." : "Open the tray menu to connect again.");
         notified = status.Phase;
     }
     public void NotifyBackground()

@@ -70,7 +70,7 @@ internal static class LiveDiagnostics
         }
 
         var apiUrl = Environment.GetEnvironmentVariable("TELNONO_API_URL")
-            ?? "https://api.vendor.example/api/v1/apps/telnono";
+            ?? Product.ApiUrl;
         using var api = new ApiClient(apiUrl, WindowsHttpTransport.Create());
         var repository = new ConnectionRepository(api, new ProtectedStateStore());
         Record(new { stage = "session", signedIn = repository.State.SignedIn, elevated = VpnBroker.IsElevated });
