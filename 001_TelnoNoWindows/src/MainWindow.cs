@@ -29,6 +29,8 @@ internal sealed class MainWindow : Window
     private readonly List<AppNotice> notices = [];
     private Location[]? previousCatalog;
     private string? picked, loginError;
+    /// <summary>The language choice: "system", "en" or "fa".</summary>
+    private string language;
     private int? nextPage;
     private bool inbox, updating;
 
@@ -40,6 +42,9 @@ internal sealed class MainWindow : Window
         this.power = power;
         this.quit = quit;
         this.languageFile = languageFile;
+        // The choice kept from the last run applies instead of "system".
+        language = File.Exists(languageFile) ? File.ReadAllText(languageFile).Trim() : "system";
+        text.SetLanguage(language);
         Title = Product.Name;
         Width = 1200 * Design.WindowScale;
         Height = 900 * Design.WindowScale;
@@ -153,13 +158,13 @@ internal sealed class MainWindow : Window
     private ComboBox LanguageChoice()
     {
         string[] choices = ["system", "en", "fa"];
-        var current = File.Exists(languageFile) ? File.ReadAllText(languageFile).Trim() : "system";
-        var box = new ComboBox { ItemsSource = new[] { text["language_system"], "English", "فارسی" }, SelectedIndex = Math.Max(0, Array.IndexOf(choices, current)), MinWidth = 110 };
+        var box = new ComboBox { ItemsSource = new[] { text["language_system"], "English", "فارسی" }, SelectedIndex = Math.Max(0, Array.IndexOf(choices, language)), MinWidth = 110 };
         box.SelectionChanged += (_, _) =>
         {
-            text.SetLanguage(choices[box.SelectedIndex]);
+            language = choices[box.SelectedIndex];
+            text.SetLanguage(language);
             Directory.CreateDirectory(Path.GetDirectoryName(languageFile)!);
-            File.WriteAllText(languageFile, choices[box.SelectedIndex]);
+            File.WriteAllText(languageFile, language);
             Dispatcher.BeginInvoke(Redraw);
         };
         return box;
