@@ -38,6 +38,7 @@ public sealed class AwgProfile
         };
         var sections = new Dictionary<string, Dictionary<string, string>>();
         Dictionary<string, string>? current = null;
+        string? section = null;
         foreach (var raw in text.Split('\n'))
         {
             var line = raw.Trim();
@@ -47,13 +48,12 @@ public sealed class AwgProfile
                 // One section of each kind; a repeated or unknown section rejects the profile.
                 var name = line[1..^1];
                 if (!allowed.ContainsKey(name) || sections.ContainsKey(name)) throw new FormatException("Unsupported profile section");
-                sections[name] = current = [];
+                sections[section = name] = current = [];
                 continue;
             }
             var split = line.IndexOf('=');
-            if (current is null || split < 1) throw new FormatException("Invalid VPN profile");
+            if (current is null || section is null || split < 1) throw new FormatException("Invalid VPN profile");
             var key = line[..split].Trim();
-            var section = sections.First(x => x.Value == current).Key;
             if (!allowed[section].Contains(key) || current.ContainsKey(key)) throw new FormatException("Unsupported profile setting");
             var value = line[(split + 1)..].Trim();
             // Rejects empty values and control characters, as ProxyProfile's Str does.
@@ -81,9 +81,9 @@ public sealed class AwgProfile
             if (items.Length == 0 || !items.All(Valid)) throw new FormatException("Invalid VPN address");
             return items;
         }
-        long Number(string key, long min, long max)
+        long Number(Dictionary<string, string> values, string key, long min, long max)
         {
-            if (!long.TryParse(Required(face, key), System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var value) || value < min || value > max) throw new FormatException("Invalid AmneziaWG setting");
+            if (!long.TryParse(Required(values, key), System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var value) || value < min || value > max) throw new FormatException("Invalid AmneziaWG setting");
             return value;
         }
 
@@ -103,17 +103,15 @@ public sealed class AwgProfile
             || !int.TryParse(endpoint[(colon + 1)..], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var port) || port is < 1 or > 65535)
             throw new FormatException("Invalid VPN endpoint");
 
-        var jc = Number("Jc", 1, 128);
-        var jmin = Number("Jmin", 0, 1280);
-        var jmax = Number("Jmax", jmin, 1280);
-        var s1 = Number("S1", 0, 1280);
-        var s2 = Number("S2", 0, 1280);
-        var headers = new[] { "H1", "H2", "H3", "H4" }.Select(x => Number(x, 1, uint.MaxValue)).ToArray();
+        var jc = Number(face, "Jc", 1, 128);
+        var jmin = Number(face, "Jmin", 0, 1280);
+        var jmax = Number(face, "Jmax", jmin, 1280);
+        var s1 = Number(face, "S1", 0, 1280);
+        var s2 = Number(face, "S2", 0, 1280);
+        var headers = new[] { "H1", "H2", "H3", "H4" }.Select(x => Number(face, x, 1, uint.MaxValue)).ToArray();
         // The four header values tell the packet types apart, so they must differ.
         if (headers.Distinct().Count() != 4) throw new FormatException("Invalid AmneziaWG setting");
-        long? keepalive = peer.ContainsKey("PersistentKeepalive")
-            ? long.TryParse(peer["PersistentKeepalive"], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var seconds) && seconds <= 65535 ? seconds : throw new FormatException("Invalid VPN keepalive")
-            : null;
+        long? keepalive = peer.ContainsKey("PersistentKeepalive") ? Number(peer, "PersistentKeepalive", 0, 65535) : null;
 
         var uapi = new StringBuilder();
         uapi.Append($"private_key={privateKey}\njc={jc}\njmin={jmin}\njmax={jmax}\ns1={s1}\ns2={s2}\n");

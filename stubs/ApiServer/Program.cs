@@ -46,10 +46,11 @@ sealed class Backend(Data data)
     private readonly Dictionary<string, List<DeviceCommand>> commands = data.Accounts.ToDictionary(
         x => x.Username, x => (x.Commands ?? []).Select(c => new DeviceCommand(Guid.NewGuid().ToString(), c.Kind, c.Message)).ToList());
     private readonly Dictionary<string, Dictionary<string, DateTimeOffset>> seen = data.Accounts.ToDictionary(x => x.Username, _ => new Dictionary<string, DateTimeOffset>());
-    /// <summary>The catalog as clients see it; the revision is derived from its contents.</summary>
+    /// <summary>The catalog as clients see it; the revision is derived from its contents, once, since the catalog never changes.</summary>
     private readonly Location[] catalog = data.Locations
         .Select(x => new Lease(x.NodeId, x.Name, x.Protocol, x.Configuration, null, x.NodeId, x.CountryCode).PublicLocation()).ToArray();
-    private string CatalogRevision => Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(catalog, Product.Json)))[..16];
+    private string? catalogRevision;
+    private string CatalogRevision => catalogRevision ??= Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(catalog, Product.Json)))[..16];
 
     private static string Mint() => Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
 
