@@ -180,10 +180,12 @@ internal sealed class VpnBroker : IAsyncDisposable
         await using var client = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
         await client.ConnectAsync(30_000);
         using var reader = new StreamReader(client, new UTF8Encoding(false), false, 4096, true);
-        await using var writer = new StreamWriter(client, new UTF8Encoding(false), 4096, true) { AutoFlush = true };
+        var writer = new StreamWriter(client, new UTF8Encoding(false), 4096, true) { AutoFlush = true };
         var host = new Host(writer);
         while (await ReadRequestAsync(reader) is { } request) host.Receive(request);
         await host.Enqueue(host.StopAsync);
+        // Disposing the writer flushes to the pipe, which throws once the app has closed it.
+        try { await writer.DisposeAsync(); } catch (IOException) { }
     }
 
     private static async Task<BrokerRequest?> ReadRequestAsync(StreamReader reader)
