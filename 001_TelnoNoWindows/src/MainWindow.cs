@@ -25,6 +25,8 @@ internal sealed class MainWindow : Window
     private readonly TextBlock status = Design.Text("", 22, weight: FontWeights.SemiBold), server = Design.Text("", 14, Design.Secondary),
         traffic = Design.Text("", 13, Design.Secondary), error = Design.Text("", 13, Design.Error), updateStatus = Design.Text("", 13, Design.Secondary);
     private readonly Button powerButton;
+    /// <summary>Kept across redraws, so a list being read keeps its place; only their content is replaced.</summary>
+    private readonly ScrollViewer sidebar = new() { Width = Design.SidebarWidth, Background = Design.Dashboard }, body = new() { Padding = new(20) };
     private readonly Dictionary<string, PingResult> pings = [];
     private readonly List<AppNotice> notices = [];
     private Location[]? previousCatalog;
@@ -83,10 +85,13 @@ internal sealed class MainWindow : Window
         header.Children.Add(Design.IconButton("logout", text["sign_out"], SignOut));
         DockPanel.SetDock(header, Dock.Top);
         root.Children.Add(header);
-        var sidebar = new ScrollViewer { Width = Design.SidebarWidth, Background = Design.Dashboard, Content = LocationList() };
+        // The kept viewers leave the panel of the previous drawing first.
+        foreach (var viewer in new[] { sidebar, body }) (viewer.Parent as Panel)?.Children.Remove(viewer);
+        sidebar.Content = LocationList();
         DockPanel.SetDock(sidebar, Dock.Left);
         root.Children.Add(sidebar);
-        root.Children.Add(new ScrollViewer { Content = inbox ? InboxView() : HomeView(state), Padding = new(20) });
+        body.Content = inbox ? InboxView() : HomeView(state);
+        root.Children.Add(body);
         Content = Scaled(root);
         UpdateStatus();
     }
@@ -313,7 +318,7 @@ internal sealed class MainWindow : Window
 
     private UIElement InboxView()
     {
-        var list = Stack(Row(Design.IconButton("back", text["back"], () => { inbox = false; Redraw(); }), Design.Text(text["notifications"], 18, weight: FontWeights.SemiBold)));
+        var list = Stack(Row(Design.IconButton("back", text["back"], () => { inbox = false; Redraw(); }), Design.Text(text["notifications"], 18, weight: FontWeights.SemiBold)), updateStatus);
         if (notices.Count == 0) list.Children.Add(Design.Text(text["inbox_empty"], 14, Design.Secondary));
         foreach (var notice in notices)
         {
