@@ -28,13 +28,30 @@ public class ConnectionRepositoryTests
         Assert.False(repository.State.SignedIn);
     }
 
+    [Theory]
+    [InlineData("", 3600)]
+    [InlineData("access-1", 0)]
+    public async Task SignInRefusesAnIncompleteSessionAndKeepsNone(string token, int lifetime)
+    {
+        var backend = new FakeBackend { Answer = (_, _) => (HttpStatusCode.OK, FakeBackend.Auth(token, lifetime)) };
+        var store = new MemoryStore();
+        var repository = new ConnectionRepository(new ApiClient(FakeBackend.Base, backend), store);
+
+        await Assert.ThrowsAsync<InvalidDataException>(() => repository.LoginAsync("alice", "password", default));
+        Assert.False(repository.State.SignedIn);
+        Assert.Null(store.Saved.Session);
+    }
+
     [Fact]
-    public async Task SyncFiltersTheCatalogAndKeepsValidLeasesOnly()
+    public async Task SyncPublishesTheFilteredCatalogValidLeasesPlanUpdateAndOrdering()
     {
         var (repository, backend, _) = await Samples.SignedIn();
+        var update = new AppUpdate("u", new ReleaseArtifact(12, "0.4.0", "https://updates.example/release"), "New");
         backend.Answer = (_, _) => (HttpStatusCode.OK, Samples.Sync(
-            [Samples.Lease("l1", "n1"), Samples.Lease("l2", "n2", minutes: 45), Samples.Lease("l3", "n3", "vless-reality", "{}"), Samples.Lease("l4", "n4", "amneziawg", Samples.Awg())],
-            [new("n1", "One", "vless-reality"), new("n1", "Copy", "vless-reality"), new("n5", "Old", "openvpn"), new(" ", "Blank", "hysteria2"), new("n4", "Four", "amneziawg")]));
+            [Samples.Lease("l1", "n1"), Samples.Lease("l2", "n2", minutes: 45), Samples.Lease("l3", "n3", "vless-reality", "{}"), Samples.Lease("l4", "n4", "amneziawg", Samples.Awg()),
+                Samples.Lease("l5", "n4", "amneziawg", "[Interface]")],
+            [new("n1", "One", "vless-reality"), new("n1", "Copy", "vless-reality"), new("n5", "Old", "openvpn"), new(" ", "Blank", "hysteria2"), new("n4", "Four", "amneziawg")])
+            with { Update = update, ServerOrdering = new("o1", [], new()) });
 
         Assert.True(await repository.SyncAsync(false, true));
 
@@ -45,6 +62,14 @@ public class ConnectionRepositoryTests
         Assert.Equal("access-1", backend.Calls[^1].Token);
         Assert.True(backend.Calls[^1].Body["requestLeases"]!.GetValue<bool>());
         Assert.Equal(3, state.UnreadNotifications);
+        Assert.Equal("250", state.Subscription!.UsedBytes);
+        Assert.Equal(update, state.Update);
+
+        // A sync that asks for no leases keeps those whose node is still listed, and the ordering it leaves out.
+        backend.Answer = (_, _) => (HttpStatusCode.OK, Samples.Sync());
+        await repository.SyncAsync();
+        Assert.Equal(["l1"], repository.State.Leases.Select(x => x.Id));
+        Assert.Equal("o1", repository.State.ServerOrdering!.Revision);
     }
 
     [Fact]
@@ -103,12 +128,13 @@ public class ConnectionRepositoryTests
     }
 
     [Fact]
-    public async Task An401RefreshesTheTokenAndRetries()
+    public async Task An401RefreshesTheTokenAndRetriesAndASessionAboutToEndIsRefreshedFirst()
     {
         var (repository, backend, store) = await Samples.SignedIn();
+        // The refreshed session has 10 s left, so the next sync refreshes it before it is sent.
         backend.Answer = (path, body) => path switch
         {
-            "auth/refresh" when body["refreshToken"]!.GetValue<string>() == "refresh-access-1" => (HttpStatusCode.OK, FakeBackend.Auth("access-2")),
+            "auth/refresh" when body["refreshToken"]!.GetValue<string>() == "refresh-" + store.Saved.Session!.AccessToken => (HttpStatusCode.OK, FakeBackend.Auth("access-2", 10)),
             "sync-v2" when backend.Calls[^1].Token == "access-2" => (HttpStatusCode.OK, Samples.Sync()),
             _ => (HttpStatusCode.Unauthorized, null),
         };
@@ -117,11 +143,22 @@ public class ConnectionRepositoryTests
         Assert.Equal(["auth/login", "sync-v2", "auth/refresh", "sync-v2"], backend.Calls.Select(x => x.Path));
         Assert.Equal("access-2", store.Saved.Session!.AccessToken);
 
-        // A refresh that is refused too ends the session.
-        backend.Answer = (_, _) => (HttpStatusCode.Unauthorized, null);
-        store.Saved.Session = store.Saved.Session with { ExpiresAt = DateTimeOffset.UtcNow };
+        Assert.True(await repository.SyncAsync());
+        Assert.Equal(["auth/refresh", "sync-v2"], backend.Calls.Skip(4).Select(x => x.Path));
+    }
+
+    [Theory]
+    [InlineData(HttpStatusCode.Unauthorized)]
+    [InlineData(HttpStatusCode.Forbidden)]
+    public async Task ARefusalThatNoRefreshMendsEndsTheSession(HttpStatusCode status)
+    {
+        var (repository, backend, store) = await Samples.SignedIn();
+        backend.Answer = (_, _) => (status, null);
+
         Assert.False(await repository.SyncAsync());
+        Assert.False(repository.State.SignedIn);
         Assert.Equal("session-ended", repository.State.Issue);
+        Assert.Null(store.Saved.Session);
     }
 
     [Fact]
@@ -173,7 +210,9 @@ public class ConnectionRepositoryTests
     {
         var (repository, backend, _) = await Samples.SignedIn();
         var notice = new AppNotice("a1", "Title", "Body", DateTimeOffset.UtcNow, null);
-        backend.Answer = (_, _) => (HttpStatusCode.OK, new AppInbox([notice], 7, 2));
+        // A 401 refreshes the token, and the same request is sent again with the new one.
+        backend.Answer = (path, _) => path == "auth/refresh" ? (HttpStatusCode.OK, FakeBackend.Auth("access-2"))
+            : backend.Calls[^1].Token == "access-2" ? (HttpStatusCode.OK, new AppInbox([notice], 7, 2)) : (HttpStatusCode.Unauthorized, null);
 
         var inbox = await repository.InboxAsync(true, 1, ["a0"]);
 
@@ -181,7 +220,7 @@ public class ConnectionRepositoryTests
         Assert.Equal(2, inbox.NextPage);
         Assert.Equal(7, repository.State.UnreadNotifications);
         var call = backend.Calls[^1];
-        Assert.Equal("notifications", call.Path);
+        Assert.Equal(["auth/login", "notifications", "auth/refresh", "notifications"], backend.Calls.Select(x => x.Path));
         Assert.Equal(1, call.Body["page"]!.GetValue<int>());
         Assert.Equal("a0", call.Body["seen"]![0]!.GetValue<string>());
     }
@@ -195,7 +234,7 @@ public class ConnectionRepositoryTests
 
         await repository.LogoutAsync();
 
-        Assert.Equal("auth/logout", backend.Calls[^1].Path);
+        Assert.Equal(("auth/logout", "access-1"), (backend.Calls[^1].Path, backend.Calls[^1].Token));
         Assert.False(repository.State.SignedIn);
         Assert.Null(repository.State.Issue);
         Assert.Null(store.Saved.Session);
@@ -212,6 +251,23 @@ public class ConnectionRepositoryTests
         await repository.DismissMessageAsync();
 
         Assert.Null(repository.State.Message);
-        Assert.Null(store.Saved.ProviderMessage);
+        Assert.Null(new ConnectionRepository(new ApiClient(FakeBackend.Base, backend), store).State.Message);
+    }
+
+    [Fact]
+    public async Task ARestartOnTheSameStoreComesBackSignedInAndOfflineWithWhatWasSaved()
+    {
+        var (repository, backend, store) = await Samples.SignedIn();
+        backend.Answer = (_, _) => (HttpStatusCode.OK, Samples.Sync(commands: [new("c1", "message", "Hello")]) with { ServerOrdering = new("o1", [], new()) });
+        await repository.SyncAsync();
+
+        var state = new ConnectionRepository(new ApiClient(FakeBackend.Base, backend), store).State;
+
+        Assert.True(state.SignedIn);
+        Assert.False(state.Online || state.Active);
+        Assert.Equal(["Node one"], state.Locations.Select(x => x.Name));
+        Assert.Equal(repository.State.Subscription, state.Subscription);
+        Assert.Equal("Hello", state.Message);
+        Assert.Equal("o1", state.ServerOrdering!.Revision);
     }
 }

@@ -25,11 +25,13 @@ internal sealed class FakeBackend : HttpMessageHandler
     public static AuthResponse Auth(string token = "access-1", int expiresIn = 3600) => new(token, "refresh-" + token, expiresIn, "alice", "Alice");
 }
 
+/// <summary>Keeps its own JSON copy, as a file does, so only what was saved comes back.</summary>
 internal sealed class MemoryStore : IStateStore
 {
-    public SavedState Saved = new();
-    public SavedState Load() => Saved;
-    public void Save(SavedState state) => Saved = state;
+    private string json = "{}";
+    public SavedState Saved => Load();
+    public SavedState Load() => JsonSerializer.Deserialize<SavedState>(json, Product.Json)!;
+    public void Save(SavedState state) => json = JsonSerializer.Serialize(state, Product.Json);
 }
 
 internal static class Samples

@@ -1,3 +1,4 @@
+using System.Net;
 using TelnoNo.Core;
 
 namespace TelnoNo.Tests;
@@ -9,8 +10,8 @@ public class VpnControllerTests
         public string Code { get; } = code;
     }
 
-    /// <summary>A tunnel that verifies at once, or fails to start with the exception it is given.</summary>
-    private sealed class TestEngine(Exception? failure = null) : ITunnelEngine
+    /// <summary>A tunnel that verifies at once, or fails to start with the exception it is given; each read first runs reading.</summary>
+    private sealed class TestEngine(Exception? failure = null, Func<Task>? reading = null) : ITunnelEngine
     {
         public Lease? Started;
         public bool Disposed;
@@ -19,7 +20,11 @@ public class VpnControllerTests
             Started = lease;
             return failure is null ? Task.CompletedTask : Task.FromException(failure);
         }
-        public Task<TunnelStats> ReadStatsAsync(CancellationToken ct) => Task.FromResult(new TunnelStats(true, 10, 5));
+        public async Task<TunnelStats> ReadStatsAsync(CancellationToken ct)
+        {
+            if (reading is not null) await reading();
+            return new TunnelStats(true, 10, 5);
+        }
         public Task StopAsync() => Task.CompletedTask;
         public ValueTask DisposeAsync() { Disposed = true; return ValueTask.CompletedTask; }
     }
@@ -69,6 +74,24 @@ public class VpnControllerTests
         await missing.ConnectAsync("n1");
         await Until(() => missing.Status.Error is not null);
         Assert.Equal("core-missing", missing.Status.Error);
+    }
+
+    [Fact]
+    public async Task ALeaseWhoseCredentialsChangeWhileConnectedEndsTheTunnel()
+    {
+        var (repository, backend, _) = await Samples.SignedIn();
+        VpnController? controller = null;
+        // Once connected, the read brings a sync whose lease for the node has other credentials.
+        var engine = new TestEngine(reading: () => controller!.Status.Phase != VpnPhase.Connected ? Task.CompletedTask
+            : repository.SyncAsync(false, true));
+        controller = new VpnController(repository, _ => engine);
+
+        await controller.ConnectAsync("n1");
+        await Until(() => controller.Status.Phase == VpnPhase.Connected);
+        backend.Answer = (_, _) => (HttpStatusCode.OK, Samples.Sync([Samples.Lease("l2", "n1", configuration: Samples.Reality.Replace("0a1b", "0c1d"))]));
+
+        await Until(() => controller.Status is { Phase: VpnPhase.Idle, Error: not null });
+        Assert.Equal("connection-failed", controller.Status.Error);
     }
 
     [Fact]

@@ -24,13 +24,13 @@ public class WindowsUpdaterTests : IDisposable
         }
     }
 
-    private static byte[] Zip(int versionCode = 12)
+    private static byte[] Zip(int versionCode = 12, string versionName = "0.4.0")
     {
         using var memory = new MemoryStream();
         using (var archive = new ZipArchive(memory, ZipArchiveMode.Create, true))
         {
             using (var writer = new StreamWriter(archive.CreateEntry("release.json").Open()))
-                writer.Write($$$"""{"applicationId":"com.telnono.windows","platform":"windows","architecture":"x64","packageType":"installer","versionName":"0.4.0","versionCode":{{{versionCode}}},"files":{"RenlaZo-Setup.exe":"{{{Convert.ToHexString(SHA256.HashData(Installer))}}}"}}""");
+                writer.Write($$$"""{"applicationId":"com.telnono.windows","platform":"windows","architecture":"x64","packageType":"installer","versionName":"{{{versionName}}}","versionCode":{{{versionCode}}},"files":{"RenlaZo-Setup.exe":"{{{Convert.ToHexString(SHA256.HashData(Installer))}}}"}}""");
             using var payload = archive.CreateEntry("RenlaZo-Setup.exe").Open();
             payload.Write(Installer);
         }
@@ -65,8 +65,8 @@ public class WindowsUpdaterTests : IDisposable
 
         await Assert.ThrowsAsync<InvalidDataException>(() => Download(new Release(zip, Digest(Zip(13)))));
         await Assert.ThrowsAsync<InvalidDataException>(() => Download(new Release(zip, Digest(zip), zip.Length - 10)));
-        var other = Zip(13);
-        await Assert.ThrowsAsync<InvalidDataException>(() => Download(new Release(other, Digest(other))));
+        foreach (var other in new[] { Zip(13), Zip(versionName: "0.4.1") })
+            await Assert.ThrowsAsync<InvalidDataException>(() => Download(new Release(other, Digest(other))));
         Assert.Empty(Directory.GetFiles(staging));
     }
 
