@@ -133,9 +133,9 @@ public sealed class VpnController : IAsyncDisposable
         catch (Exception ex)
         {
             failure = ex is IVpnFailure known ? known.Code : ex is FileNotFoundException ? "core-missing"
-                : ex is UnauthorizedAccessException ? "permission-required" : ex is OperationCanceledException ? "connection-timeout" : "connection-failed";
+                : ex is UnauthorizedAccessException ? "permission-required" : ex is OperationCanceledException && accessGuard?.IsCancellationRequested != true ? "connection-timeout" : "connection-failed";
             // e.g. a timeout gives "timeout", a failure after Verified gives "dropped", and one
-            // before it gives "failed".
+            // before it gives "failed"; a cancellation by the watchdog is a lost access, not a timeout.
             outcome = failure == "connection-timeout" ? "timeout" : connectedAt.HasValue ? "dropped" : "failed";
         }
         finally

@@ -11,7 +11,7 @@ public class VpnControllerTests
     }
 
     /// <summary>A tunnel that verifies at once, or fails to start with the exception it is given; each read first runs reading.</summary>
-    private sealed class TestEngine(Exception? failure = null, Func<Task>? reading = null) : ITunnelEngine
+    private sealed class TestEngine(Exception? failure = null, Func<CancellationToken, Task>? reading = null) : ITunnelEngine
     {
         public Lease? Started;
         public bool Disposed;
@@ -22,7 +22,7 @@ public class VpnControllerTests
         }
         public async Task<TunnelStats> ReadStatsAsync(CancellationToken ct)
         {
-            if (reading is not null) await reading();
+            if (reading is not null) await reading(ct);
             return new TunnelStats(true, 10, 5);
         }
         public Task StopAsync() => Task.CompletedTask;
@@ -76,19 +76,23 @@ public class VpnControllerTests
         Assert.Equal("core-missing", missing.Status.Error);
     }
 
-    [Fact]
-    public async Task ALeaseWhoseCredentialsChangeWhileConnectedEndsTheTunnel()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task ALeaseWhoseCredentialsChangeWhileConnectedEndsTheTunnel(bool duringWait)
     {
         var (repository, backend, _) = await Samples.SignedIn();
         VpnController? controller = null;
-        // Once connected, the read brings a sync whose lease for the node has other credentials.
-        var engine = new TestEngine(reading: () => controller!.Status.Phase != VpnPhase.Connected ? Task.CompletedTask
-            : repository.SyncAsync(false, true));
+        // Once connected, the read brings a sync whose lease for the node has other credentials;
+        // or it waits until cancelled, and the sync comes from here, so the watchdog must end it.
+        var engine = new TestEngine(reading: token => controller!.Status.Phase != VpnPhase.Connected ? Task.CompletedTask
+            : duringWait ? Task.Delay(Timeout.Infinite, token) : repository.SyncAsync(false, true));
         controller = new VpnController(repository, _ => engine);
 
         await controller.ConnectAsync("n1");
         await Until(() => controller.Status.Phase == VpnPhase.Connected);
         backend.Answer = (_, _) => (HttpStatusCode.OK, Samples.Sync([Samples.Lease("l2", "n1", configuration: Samples.Reality.Replace("0a1b", "0c1d"))]));
+        if (duringWait) await repository.SyncAsync(false, true);
 
         await Until(() => controller.Status is { Phase: VpnPhase.Idle, Error: not null });
         Assert.Equal("connection-failed", controller.Status.Error);
