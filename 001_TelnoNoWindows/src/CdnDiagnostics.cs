@@ -34,7 +34,7 @@ static class CdnDiagnostics
 		var addresses=await Dns.GetHostAddressesAsync(profile.Host);
 		// First throws when the host has no IPv4 address.
 		var address=addresses.First(x=>x.AddressFamily==AddressFamily.InterNetwork);
-		foreach(var variant in new[]{("packet-up","UseIP"),("packet-up","UseIPv4"),("packet-up","UseIPv4")})
+		foreach(var variant in new[]{("packet-up","UseIP"),("packet-up","UseIPv4"),("auto","UseIPv4")})
 		{
 			var root=JsonNode.Parse(profile.NativeJson(15000,Guid.NewGuid().ToString("N"),Guid.NewGuid().ToString("N"),15001,address.ToString(),"eth0"))!;
 			root["outbounds"]![0]!["streamSettings"]!["xhttpSettings"]!["mode"]=variant.Item1;
