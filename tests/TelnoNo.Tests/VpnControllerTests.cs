@@ -88,6 +88,9 @@ public class VpnControllerTests
         var engine = new TestEngine(reading: token => controller!.Status.Phase != VpnPhase.Connected ? Task.CompletedTask
             : duringWait ? Task.Delay(Timeout.Infinite, token) : repository.SyncAsync(false, true));
         controller = new VpnController(repository, _ => engine);
+        // No stats are published as connected once the lease has changed.
+        var stale = false;
+        controller.Changed += () => stale |= controller.Status.Phase == VpnPhase.Connected && repository.State.Leases.Any(x => x.Id == "l2");
 
         await controller.ConnectAsync("n1");
         await Until(() => controller.Status.Phase == VpnPhase.Connected);
@@ -96,6 +99,7 @@ public class VpnControllerTests
 
         await Until(() => controller.Status is { Phase: VpnPhase.Idle, Error: not null });
         Assert.Equal("connection-failed", controller.Status.Error);
+        Assert.False(stale);
     }
 
     [Fact]
