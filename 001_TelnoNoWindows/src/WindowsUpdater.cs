@@ -31,7 +31,7 @@ internal static class WindowsUpdater
             throw new InvalidDataException("The update is not a RenlaZo release download.");
 
         Directory.CreateDirectory(stagingDirectory);
-        if (http.DefaultRequestHeaders.UserAgent.Count == 0) http.DefaultRequestHeaders.UserAgent.ParseAdd("RenlaZo/0.3.8");
+        if (http.DefaultRequestHeaders.UserAgent.Count == 0) http.DefaultRequestHeaders.UserAgent.ParseAdd($"{Product.Name}/{Product.Version}");
         var archivePath = Path.Combine(stagingDirectory, "download.zip");
         var installerPath = Path.Combine(stagingDirectory, InstallerName);
         var completed = false;

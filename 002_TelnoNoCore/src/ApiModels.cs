@@ -134,7 +134,7 @@ public sealed record AppUpdate(string? Id, ReleaseArtifact? Apk, string? Message
         Uri.TryCreate(Apk.DownloadUrl, UriKind.Absolute, out var uri) &&
         uri.Scheme == "https" &&
         uri.UserInfo.Length == 0 &&
-        Apk.VersionCode > 11
+        Apk.VersionCode > Product.VersionCode
             ? uri
             : null;
 }
