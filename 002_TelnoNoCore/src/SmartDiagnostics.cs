@@ -28,10 +28,10 @@ internal sealed class SmartDiagnostics
     private Network Sample()
     {
         string transport = "unknown";
-        string? carrier = null;
+        string? profile = null;
         string? identifier = null;
-        string? name = null;
-        var vpn = false;
+        string? address = null;
+        var direct = false;
         try
         {
             var adapters = NetworkInterface.GetAllNetworkInterfaces().Where(IsPhysical).ToArray();
@@ -43,31 +43,31 @@ internal sealed class SmartDiagnostics
             // The adapter that owns that source address carries the current route. Otherwise fall
             // back to the adapter remembered from the last sample, then to any adapter with a
             // gateway.
-            var vpnAdapter = adapters.FirstOrDefault(adapter => adapter.GetIPProperties().UnicastAddresses
-                .Any(address => address.Address.Equals(source)));
-            var adapter = vpnAdapter ?? adapters.FirstOrDefault(adapter => adapter.Id == PhysicalAdapter?.Id)
+            var routeAdapter = adapters.FirstOrDefault(adapter => adapter.GetIPProperties().UnicastAddresses
+                .Any(unicast => unicast.Address.Equals(source)));
+            var adapter = routeAdapter ?? adapters.FirstOrDefault(adapter => adapter.Id == PhysicalAdapter?.Id)
                 ?? adapters.FirstOrDefault(adapter => adapter.GetIPProperties().GatewayAddresses.Count > 0);
             if (adapter is not null)
             {
                 PhysicalAdapter = adapter;
                 identifier = adapter.Id;
-                name = adapter.GetIPProperties().UnicastAddresses
-                    .FirstOrDefault(address => address.Address.AddressFamily == AddressFamily.InterNetwork)
+                address = adapter.GetIPProperties().UnicastAddresses
+                    .FirstOrDefault(unicast => unicast.Address.AddressFamily == AddressFamily.InterNetwork)
                     ?.Address.ToString();
-                vpn = vpnAdapter is not null;
+                direct = routeAdapter is not null;
                 transport = adapter.NetworkInterfaceType switch
                 {
                     NetworkInterfaceType.Wireless80211 => "wifi",
                     NetworkInterfaceType.Wwanpp or NetworkInterfaceType.Wwanpp2 => "cellular",
                     _ => "ethernet"
                 };
-                carrier = WindowsProfile(adapter.Id);
+                profile = WindowsProfile(adapter.Id);
             }
         }
         catch (Exception)
         {
         }
-        var value = $"{identifier}|{transport}|{carrier}|{name}";
+        var value = $"{identifier}|{transport}|{profile}|{address}";
         // A new anonymous key is minted only when adapter, transport, profile or address change,
         // so events on one network share a key. If sampling throws, the signature becomes
         // "|unknown||" and keeps one key until sampling recovers.
@@ -79,9 +79,9 @@ internal sealed class SmartDiagnostics
         return new Network(
             key,
             transport,
-            transport == "cellular" ? carrier : null,
-            carrier,
-            vpn);
+            transport == "cellular" ? profile : null,
+            profile,
+            direct);
     }
 
     private static bool IsPhysical(NetworkInterface adapter)
