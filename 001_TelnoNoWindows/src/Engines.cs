@@ -29,7 +29,7 @@ public sealed class XrayEngine : ITunnelEngine
     }
     private static int FreePort()
     {
-        var l = new TcpListener(IPAddress.Loopback,0); l.Start(); int p=((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p;
+        var listener = new TcpListener(IPAddress.Loopback,0); listener.Start(); int port=((IPEndPoint)listener.LocalEndpoint).Port; listener.Stop(); return port;
     }
     public async Task StartAsync(Lease lease, Uri controlApi, CancellationToken ct)
     {

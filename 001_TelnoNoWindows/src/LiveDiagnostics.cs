@@ -195,8 +195,8 @@ internal static class LiveDiagnostics
                             {
                                 Timeout = TimeSpan.FromSeconds(8)
                             };
-                            using var ok = await ipv4Web.GetAsync("https://example.com/", timeout.Token);
-                            ipv4Https = ok.IsSuccessStatusCode;
+                            using var ipv4Response = await ipv4Web.GetAsync("https://example.com/", timeout.Token);
+                            ipv4Https = ipv4Response.IsSuccessStatusCode;
                         }
                         catch { }
                     }

@@ -59,7 +59,7 @@ public sealed class VpnController : IAsyncDisposable
         // TickCount64 is in milliseconds, and durations are reported in whole seconds, e.g. 12345
         // ms gives 12.
         string? failure = null; var started = Environment.TickCount64; long? connectedAt = null; var outcome = "disconnected";
-        var network = repository.Diagnostics.StartAttempt(nodeId);
+        var diagnosticAttempt = repository.Diagnostics.StartAttempt(nodeId);
         try
         {
             Lease? lease = null;
@@ -100,7 +100,7 @@ public sealed class VpnController : IAsyncDisposable
                     if (stats.Verified)
                     {
                         connectedAt = Environment.TickCount64;
-                        repository.Diagnostics.Connected(nodeId, (connectedAt.Value - started) / 1000, network);
+                        repository.Diagnostics.Connected(nodeId, (connectedAt.Value - started) / 1000, diagnosticAttempt);
                         Publish(new VpnStatus(VpnPhase.Connected, lease.Name, stats.Received, stats.Sent, null));
                         break;
                     }
@@ -140,7 +140,7 @@ public sealed class VpnController : IAsyncDisposable
         }
         finally
         {
-            repository.Diagnostics.FinishAttempt(outcome, nodeId, (Environment.TickCount64 - (connectedAt ?? started)) / 1000, connectedAt.HasValue, network);
+            repository.Diagnostics.FinishAttempt(outcome, nodeId, (Environment.TickCount64 - (connectedAt ?? started)) / 1000, connectedAt.HasValue, diagnosticAttempt);
             // The watchdog is cancelled and awaited before the guard it cancels is disposed.
             if (accessGuard is not null) await accessGuard.CancelAsync();
             if (watchdog is not null) await watchdog;
