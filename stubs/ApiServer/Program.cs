@@ -18,7 +18,7 @@ api.MapPost("/auth/refresh", (JsonObject body) => state.Refresh(Text(body, "refr
 api.MapPost("/auth/logout", (HttpRequest request) => state.Logout(Bearer(request)));
 api.MapPost("/sync-v2", (HttpRequest request, JsonObject body) => state.Sync(Bearer(request), body));
 api.MapPost("/notifications", (HttpRequest request, JsonObject body) => state.Notifications(Bearer(request), body));
-// Queues a device command for an account, so the message, refresh-servers and sign-out jobs can be tried.
+// Queues a device command for an account, so the message, refresh-servers and sign-out commands can be tried.
 app.MapPost("/admin/commands", (JsonObject body) => state.Queue(Text(body, "username"), Text(body, "kind"), Text(body, "message")));
 app.Run();
 
