@@ -112,7 +112,7 @@ internal static class Design
     public static Button IconButton(string glyph, string name, Action click, double size = 40)
     {
         // The icon is drawn at 20 px, and the button uses the secondary look.
-        var button = Action(Icon(glyph, 20), click, true)!;
+        var button = Action(Icon(glyph, 20), click, true);
         button.Width = size;
         button.Height = size;
         button.MinHeight = size;

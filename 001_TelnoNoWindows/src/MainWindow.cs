@@ -18,7 +18,7 @@ internal sealed class MainWindow : Window
     private readonly ConnectionRepository repository;
     private readonly VpnController controller;
     private readonly Localization text;
-    private readonly Action power, quit;
+    private readonly Action quit;
     private readonly string languageFile;
     private readonly TextBox username = new() { Height = Design.FieldHeight, VerticalContentAlignment = VerticalAlignment.Center };
     private readonly PasswordBox password = new() { Height = Design.FieldHeight, VerticalContentAlignment = VerticalAlignment.Center };
@@ -41,7 +41,6 @@ internal sealed class MainWindow : Window
         this.repository = repository;
         this.controller = controller;
         this.text = text;
-        this.power = power;
         this.quit = quit;
         this.languageFile = languageFile;
         // The choice kept from the last run applies instead of "system".

@@ -311,7 +311,7 @@ public sealed class ConnectionRepository
                 appVersion = Product.Version,
                 acknowledgedCommandIds = saved.AcknowledgedCommandIds,
                 versionCode = Product.VersionCode,
-                requestLeases = requestLeases,
+                requestLeases,
                 catalogRevision = forceCatalog ? null : saved.CatalogRevision
             };
             // legacyUntil starts at DateTimeOffset.MinValue, so the first sync always tries
@@ -387,7 +387,6 @@ public sealed class ConnectionRepository
             }, saved.Session!.AccessToken, ct);
         }
     }
-    #nullable enable
     public static class Product
     {
         public const string Name = "RenlaZo";
@@ -448,4 +447,3 @@ public sealed class ConnectionRepository
         /// </summary>
         public override string ToString() => $"Lease({Id}, credentials=redacted)";
     }
-#nullable restore
