@@ -1,7 +1,6 @@
 namespace TelnoNo.Windows;
 
 using System.Windows;
-using System.Windows.Media.Animation;
 
 /// <summary>
 /// A custom visual state manager that turns off state transitions when motion is disabled. It only

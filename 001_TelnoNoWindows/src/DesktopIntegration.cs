@@ -1,12 +1,10 @@
 namespace TelnoNo.Windows;
 
 using System.Drawing;
-using System.IO;
 using System.Windows;
 using System.Windows.Forms;
 using Core;
 using WinApplication = System.Windows.Application;
-using WinMessageBox = System.Windows.MessageBox;
 
 internal sealed class DesktopIntegration : IDisposable
 {

@@ -3,7 +3,6 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
-using System.Diagnostics;
 using System.IO;
 using System.Text.Json;
 

@@ -1,4 +1,3 @@
-using Microsoft.Win32;
 using TelnoNo.Core;
 using System.Diagnostics;
 using System.Globalization;
@@ -7,7 +6,6 @@ using System.IO.Compression;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace TelnoNo.Windows;
 

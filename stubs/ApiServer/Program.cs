@@ -2,7 +2,6 @@
 // had here. It does the work from data.json beside it; nothing is canned. Run:
 //   dotnet run --project stubs/ApiServer -- --urls http://127.0.0.1:5080
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using TelnoNo.Core;
